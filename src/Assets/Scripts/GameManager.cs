@@ -40,6 +40,7 @@ public class GameManager : MonoBehaviour {
         HapticPref = PlayerPrefs.GetInt("Haptic", 1);
         iCloudPref = PlayerPrefs.GetInt("iCloud", 1);
         ColorPref = PlayerPrefs.GetInt("Color", 0);
+        CloudOnce.Cloud.Initialize(iCloudPref == 1, true);
         if (Input.touchPressureSupported) {
             PressureToggle.interactable = true;
         } else {
