@@ -82,6 +82,7 @@ public class Scene {
         Network.SfxSolved = Sounds["PuzzleSolved"];
 
         GameObject screenColliders = Make("ScreenColliders", root, typeof(GenerateColliders));
+        screenColliders.layer = 10;
         screenColliders.GetComponent<GenerateColliders>().obstacles = 1 << 10;
         Transform preview = Make("PreviewBG", root).transform;
         Make("Background", preview, typeof(SpriteRenderer));

@@ -53,7 +53,7 @@ namespace Vectrosity {
         }
 
         // The colour of each segment.
-        public IList<Color> segmentColors {
+        IList<Color> SegmentColors {
             get {
                 while (colors.Count < Segments) colors.Add(Color.white);
                 return colors;
@@ -64,7 +64,7 @@ namespace Vectrosity {
         public void SetColor(Color color, int index) => SetColor(color, index, index);
 
         public void SetColor(Color color, int startIndex, int endIndex) {
-            IList<Color> c = segmentColors;
+            IList<Color> c = SegmentColors;
             for (int i = System.Math.Max(0, startIndex); i <= endIndex && i < c.Count; i++) c[i] = color;
         }
 

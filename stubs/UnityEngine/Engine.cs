@@ -11,7 +11,6 @@ using Newtonsoft.Json.Serialization;
 namespace UnityEngine {
     public class Camera : Behaviour {
         public float orthographicSize = 5;
-        public bool orthographic = true;
 
         public static Camera main => Host.Live<Camera>().FirstOrDefault();
 
