@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 using UnityEngine;
 
 namespace CloudOnce {
-    public enum PersistenceType { Latest, Highest, Lowest }
+    public enum PersistenceType { Latest }
 
     public static class Cloud {
         public static bool IsSignedIn { get; private set; }

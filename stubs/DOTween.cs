@@ -22,7 +22,7 @@ namespace DG.Tweening {
 
         internal virtual void Begin() { }
         internal virtual void Apply(float t) { }
-        internal virtual float Length => delay + duration;
+        internal float Length => delay + duration;
 
         public bool IsPlaying() => !killed && !complete && !paused;
 

@@ -48,7 +48,6 @@ namespace UnityEngine {
         // The host puts this frame's touches here.
         public static readonly List<Touch> touches = new List<Touch>();
         public static bool touchPressureSupported => true;
-        public static int touchCount => touches.Count;
         public static Touch GetTouch(int index) => touches[index];
     }
 
