@@ -3,6 +3,7 @@ using Xunit;
 
 // The rules and error paths that the jobs rest on.
 public class RuleTests {
+    // An open line with these solutions; with s2 = 1 its second solution is the line that a tap on node 1 makes.
     static object Line(int name, float x0, float y0, float x1, float y1, float x2, float y2, float s2 = 0) => Play.Level(name, 1, new[] {
         Play.Node(-1, 0, x0, y0, s2x: s2 * -1), Play.Node(0, 1, x1, y1, s2y: s2 * -1), Play.Node(1, 0, x2, y2, s2x: s2) });
 
