@@ -251,6 +251,10 @@ public class Scene {
         new[] { Levels.ShapeContent, Levels.WalkContent, Levels.ExpertContent }.SelectMany(content => Enumerable.Range(0, content.transform.childCount)
             .Select(i => (content.name.Replace("Content", "") + (i + 1), content.transform.GetChild(i).GetComponent<Button>())));
 
+    // What a level button shows: its texts, or that it is locked.
+    public static string Label(Button button) =>
+        button.interactable ? string.Join(" | ", button.GetComponentsInChildren<Text>().Where(t => t.enabled).Select(t => t.text)) : "locked";
+
     public IEnumerable<NodeData> Nodes => Puzzle.GetComponentsInChildren<NodeData>().OrderBy(n => n.id);
 
     // Runs a frame, then more until nothing is pending but endless loops.
@@ -301,10 +305,7 @@ public class Scene {
         foreach (Text text in root.GetComponentsInChildren<Text>().Where(t => t.enabled && !levels.Any(b => t.transform.parent == b.button.transform))) {
             s.AppendLine($"  {text.name}: {text.text}");
         }
-        foreach (var level in levels.Where(b => b.button.gameObject.activeInHierarchy)) {
-            string texts = string.Join(" | ", level.button.GetComponentsInChildren<Text>().Where(t => t.enabled).Select(t => t.text));
-            s.AppendLine($"  {level.name}: {(level.button.interactable ? texts : "locked")}");
-        }
+        foreach (var level in levels.Where(b => b.button.gameObject.activeInHierarchy)) s.AppendLine($"  {level.name}: {Label(level.button)}");
         foreach (GameObject unlock in new[] { Levels.Unlock1, Levels.Unlock2 }.Where(u => u.activeInHierarchy)) s.AppendLine($"  {unlock.name} shown");
         foreach (Selectable control in Controls.Values.Where(c => c.gameObject.activeInHierarchy)) {
             s.AppendLine($"  [{control.name}{(control is Toggle t ? (t.isOn ? " on" : " off") : "")}{(control.interactable ? "" : " disabled")}]");

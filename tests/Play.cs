@@ -48,8 +48,5 @@ static class Play {
 
     public static string Line(this Scene scene) => string.Join(" ", scene.Nodes.Select(n => ((Vector2)n.transform.position).ToString()));
 
-    public static string Label(this Scene scene, string level) {
-        var button = scene.LevelButtons().First(b => b.name == level).button;
-        return button.interactable ? string.Join(" | ", button.GetComponentsInChildren<UnityEngine.UI.Text>().Where(t => t.enabled).Select(t => t.text)) : "locked";
-    }
+    public static string Label(this Scene scene, string level) => Scene.Label(scene.LevelButtons().First(b => b.name == level).button);
 }
