@@ -23,15 +23,10 @@ namespace UnityEngine {
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Copy(original, null, position);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Copy(original, parent, null);
 
+        // The scripts destroy whole objects only.
         public static void Destroy(Object obj) {
             if (!obj) return;
-            GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
-            if (obj is Component c && !(c is Transform)) {
-                if (go.activeInHierarchy) Host.Send(c, "OnDisable");
-                go.components.Remove(c);
-                c.destroyed = true;
-                return;
-            }
+            var go = (GameObject)obj;
             if (go.activeInHierarchy) Host.Activate(go, false);
             go.transform.Detach();
             foreach (GameObject g in go.Tree()) {
