@@ -72,8 +72,13 @@ public class RuleTests {
     }
 
     [Fact]
-    public void AMoveThroughTheScreensEdgeOrAnObstacleIsRefusedAndCountsNothing() {
-        Scene scene = Play.Fresh(Play.Level(1, 1, new[] { Play.Node(-3, -3), Play.Node(-4, -3) }, goals: Play.Goal(3, 3, 1, 1)));
+    public void ATapMovesTheTopNodeAndAMoveThroughTheScreensEdgeOrAnObstacleIsRefusedAndCountsNothing() {
+        Scene scene = Play.Fresh(Play.Level(1, 2, new[] { Play.Node(-1, 0), Play.Node(0, 0), Play.Node(1, 0) }, goals: Play.Goal(2.5f, -6, 1, 1)));
+        scene.Press("Shape1");
+        scene.Tap(1, 0);
+        scene.Tap(-1, 0);
+        Assert.Equal("(-1, 0) (0, 0) (1, 0)", scene.Line());
+        scene = Play.Fresh(Play.Level(1, 1, new[] { Play.Node(-3, -3), Play.Node(-4, -3) }, goals: Play.Goal(3, 3, 1, 1)));
         scene.Press("Shape1");
         scene.Tap(0);
         new GameObject("Wall", typeof(BoxCollider2D)) { layer = 10 }.transform.position = new Vector3(-2, -3);

@@ -66,7 +66,7 @@ namespace UnityEngine {
         static System.Collections.Generic.IEnumerable<Collider2D> Colliders(int layerMask) =>
             Host.Live<Collider2D>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0);
 
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask) => Colliders(layerMask).FirstOrDefault(c => c.Contains(point));
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask) => Colliders(layerMask).Where(c => c.Contains(point)).OrderBy(c => c.transform.position.z).FirstOrDefault();
 
         public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask) => new RaycastHit2D {
             collider = Colliders(layerMask).Select(c => (c, t: c.Hit(start, end))).Where(h => h.t >= 0).OrderBy(h => h.t).Select(h => h.c).FirstOrDefault()
