@@ -49,6 +49,6 @@ namespace Lean.Localization {
         // The current language's phrases, by name; the host loads them.
         public static readonly Dictionary<string, string> Phrases = new Dictionary<string, string>();
 
-        public static string GetTranslationText(string name, string fallback = null) => Phrases.TryGetValue(name, out string text) ? text : fallback;
+        public static string GetTranslationText(string name) => Phrases.TryGetValue(name, out string text) ? text : null;
     }
 }

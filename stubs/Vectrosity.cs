@@ -15,8 +15,6 @@ namespace Vectrosity {
         public List<Vector2> points2;
         public List<Vector3> points3;
         public LineType lineType;
-        public Texture texture;
-        public float lineWidth;
         public bool active = true, continuousTexture;
         public Transform drawTransform;
         public int layer;
@@ -25,21 +23,19 @@ namespace Vectrosity {
         GameObject line;
 
         public VectorLine(string name, List<Vector2> points, Texture texture, float width, LineType lineType = LineType.Discrete, Joins joins = Joins.None)
-            : this(name, texture, width, lineType) {
+            : this(name, lineType) {
             points2 = points;
             if (points.Count == 0) while (points.Count < points.Capacity) points.Add(Vector2.zero);
         }
 
         public VectorLine(string name, List<Vector3> points, Texture texture, float width, LineType lineType = LineType.Discrete, Joins joins = Joins.None)
-            : this(name, texture, width, lineType) {
+            : this(name, lineType) {
             points3 = points;
             if (points.Count == 0) while (points.Count < points.Capacity) points.Add(Vector3.zero);
         }
 
-        VectorLine(string name, Texture texture, float width, LineType lineType) {
+        VectorLine(string name, LineType lineType) {
             this.name = name;
-            this.texture = texture;
-            lineWidth = width;
             this.lineType = lineType;
         }
 

@@ -65,13 +65,9 @@ namespace UnityEngine.UI {
 
 namespace UnityEngine.Analytics {
     public static class Analytics {
-        // The analytics service: keeps each event and prints it.
-        public static readonly List<string> events = new List<string>();
-
+        // The analytics service: prints each event.
         public static void CustomEvent(string customEventName, IDictionary<string, object> eventData) {
-            string line = customEventName + " " + string.Join(", ", eventData);
-            events.Add(line);
-            Console.WriteLine("analytics " + line);
+            Console.WriteLine("analytics " + customEventName + " " + string.Join(", ", eventData));
         }
     }
 }
