@@ -93,11 +93,15 @@ namespace CloudOnce {
     }
 
     public class UnifiedAchievement {
+        internal static readonly List<UnifiedAchievement> all = new List<UnifiedAchievement>();
         public readonly string ID;
         public bool IsUnlocked;
         public double Progress;
 
-        public UnifiedAchievement(string id) { ID = id; }
+        public UnifiedAchievement(string id) {
+            ID = id;
+            all.Add(this);
+        }
 
         public void Unlock() {
             IsUnlocked = true;
@@ -158,10 +162,14 @@ namespace CloudOnce {
         internal static int Rank(string board, string player) =>
             boards.TryGetValue(board, out Dictionary<string, long> scores) && scores.TryGetValue(player, out long mine) ? 1 + scores.Values.Count(s => s > mine) : 0;
 
-        // Forgets what the in-memory store and the leaderboards hold.
+        // Forgets what the in-memory store and the leaderboards hold, and locks the achievements again.
         public static void Clear() {
             memory = new Dictionary<string, Entry>();
             boards.Clear();
+            foreach (UnifiedAchievement achievement in UnifiedAchievement.all) {
+                achievement.IsUnlocked = false;
+                achievement.Progress = 0;
+            }
         }
     }
 }

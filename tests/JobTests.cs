@@ -127,18 +127,13 @@ public class JobTests {
     [Fact]
     public void ShareReviewFacebookAndTwitterShareTheRatingAndOpenTheirAddresses() {
         Scene scene = Play.Saved(new[] { Play.OneTap(1), Play.OneTap(2), Play.OneTap(3) }, (true, 1), (true, 4), (false, 0));
-        TextWriter console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try {
+        string output = Play.Output(() => {
             foreach (string button in new[] { "Share", "Review", "Facebook", "Twitter" }) scene.Press(button);
-        } finally {
-            Console.SetOut(console);
-        }
-        Assert.Contains("share noded: I have solved 2 noded puzzles with a rating of 1250! #noded", output.ToString());
-        Assert.Contains("open market://details?id=com.pelbetec.noded", output.ToString());
-        Assert.Contains("open fb://profile/000000000000000", output.ToString());
-        Assert.Contains("open https://twitter.com/PelbeTec", output.ToString());
+        });
+        Assert.Contains("share noded: I have solved 2 noded puzzles with a rating of 1250! #noded", output);
+        Assert.Contains("open market://details?id=com.pelbetec.noded", output);
+        Assert.Contains("open fb://profile/000000000000000", output);
+        Assert.Contains("open https://twitter.com/PelbeTec", output);
     }
 
     [Fact]
@@ -184,12 +179,19 @@ public class JobTests {
     }
 
     [Fact]
-    public void TheDesignersWriteValuesRecordsTheLineAsTheSolution() {
+    public void TheDesignersFlagsRecordTheLineAsTheSolutionOrAsTheStartAndCaptureAFloatingLevel() {
         Scene scene = Play.Fresh(Play.Level(1, 1, new[] { Play.Node(0, 0), Play.Node(2, 0), Play.Node(1, 1), Play.Node(0, 1) }, closed: true));
-        scene.Puzzle.WRITE_WALUES = true;
+        scene.Puzzle.WRITE_WALUES = scene.Puzzle.WRITE_BACKWARDS = true;
         scene.Press("Shape1");
         scene.Tap(2);
         Assert.Equal("(0, 0) (2, 0) (1, 0) (0, 1)", string.Join(" ", scene.Levels.puzzles.puzzle[0].Nodes.Select(n => n.Solution.ToString())));
+        Assert.Equal("(0, 0) (2, 0) (1, 0) (0, 1)", string.Join(" ", scene.Levels.puzzles.puzzle[0].Nodes.Select(n => n.Node.ToString())));
         Assert.True(scene.EndUI.activeSelf);
+
+        scene = Play.Fresh(Play.Level(1, 1, new[] { Play.Node(-1, 0, -1, 0), Play.Node(0, 1, 0, -1), Play.Node(1, 0, 1, 0) }, floating: true));
+        scene.Puzzle.capture = true;
+        Assert.Contains("capture 1.png", Play.Output(() => scene.Press("Shape1")));
+        Assert.False(scene.Network.gameObject.activeSelf);
+        Assert.False(scene.Puzzle.PreviewBG.gameObject.activeSelf);
     }
 }

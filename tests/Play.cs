@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using CloudOnce;
 using CloudOnce.Internal.Utils;
@@ -45,6 +47,19 @@ static class Play {
 
     // Shape levels solved by one tap on their middle node.
     public static object OneTap(int name, int menu = 0) => Level(name, 1, new[] { Node(-1, 0, -1, 0), Node(0, 1, 0, -1), Node(1, 0, 1, 0) }, menu);
+
+    // What the stand-ins print while this runs.
+    public static string Output(Action run) {
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try {
+            run();
+        } finally {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
 
     public static string Line(this Scene scene) => string.Join(" ", scene.Nodes.Select(n => ((Vector2)n.transform.position).ToString()));
 

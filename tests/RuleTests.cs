@@ -1,3 +1,5 @@
+using System.Linq;
+using CloudOnce;
 using UnityEngine;
 using Xunit;
 
@@ -20,14 +22,19 @@ public class RuleTests {
         Assert.Equal("1 move", scene.Puzzle.MoveCounter.text);
     }
 
+    // Level 2's line becomes (0, 1) (-1, 2) (1, 2) (0, 2) when node 1 is tapped: its second solution, not its first.
     [Fact]
-    public void AnchorsRefuseAndAnActuatorMovesItsLinkedNodesOfAClosedShape() {
+    public void AnchorsRefuseAnActuatorMovesItsLinkedNodesAndAClosedShapeMatchesItsSecondSolution() {
         Scene scene = Play.Fresh(Play.Level(1, 1, new[] {
-            Play.Node(0, 0, 1, 0, type: 1), Play.Node(2, 0, 0, 0, type: 2, color: 1), Play.Node(1, 1, -1, 1), Play.Node(0, 1, 1, 1, color: 1) }, closed: true));
+            Play.Node(0, 0, 1, 0, type: 1), Play.Node(2, 0, 0, 0, type: 2, color: 1), Play.Node(1, 1, -1, 1), Play.Node(0, 1, 1, 1, color: 1) }, closed: true),
+            Play.Level(2, 1, new[] { Play.Node(0, 1, 9, 9, s2y: 1), Play.Node(2, 1, 9, 9, s2x: -1, s2y: 2), Play.Node(1, 2, 9, 9, s2x: 1, s2y: 2), Play.Node(0, 2, 9, 9, s2y: 2) }, closed: true));
         scene.Press("Shape1");
         scene.Tap(0);
         Assert.Equal("(0, 0) (2, 0) (1, 1) (0, 1)", scene.Line());
         Assert.Equal("0 moves", scene.Puzzle.MoveCounter.text);
+        scene.Tap(1);
+        Assert.True(scene.EndUI.activeSelf);
+        scene.Press("Next");
         scene.Tap(1);
         Assert.True(scene.EndUI.activeSelf);
     }
@@ -105,6 +112,24 @@ public class RuleTests {
         Assert.Equal("Your best: 4 moves", Solve(2));
         Assert.Equal("Perfect", Solve(0, "Next"));
         Assert.Equal("You beat the best solution!", Solve(0));
+    }
+
+    // 15 Shape levels, all solved but the last, the first in more moves than its best; then 6, all perfect but the last, a walker
+    // whose best is 4.
+    [Fact]
+    public void AFirstSolveUnlocksTheAchievementsThatItsCountsReachAndASolveUnderTheBestUnlocksBeaten() {
+        Scene scene = Play.Saved(Enumerable.Range(1, 15).Select(i => Play.OneTap(i)).ToArray(), Enumerable.Range(0, 15).Select(i => (i < 14, i == 0 ? 3 : i < 14 ? 1 : 0)).ToArray());
+        scene.Press("Shape15");
+        scene.Tap(1);
+        Assert.True(Achievements.unlock.IsUnlocked);
+        Assert.False(Achievements.tutorial1.IsUnlocked || Achievements.sperfect.IsUnlocked || Achievements.beaten.IsUnlocked);
+
+        scene = Play.Saved(Enumerable.Range(1, 5).Select(i => Play.OneTap(i)).Append(Play.Walker(6, 4)).ToArray(), Enumerable.Range(0, 6).Select(i => (i < 5, i < 5 ? 1 : 0)).ToArray());
+        scene.Press("Shape6");
+        scene.Tap(0);
+        scene.Tap(1);
+        Assert.True(Achievements.tutorial1.IsUnlocked && Achievements.sperfect.IsUnlocked && Achievements.beaten.IsUnlocked);
+        Assert.False(Achievements.unlock.IsUnlocked);
     }
 
     [Fact]
