@@ -1,5 +1,6 @@
 // Stand-in for CloudOnce (sign-in, cloud save, achievements, leaderboards) and for the game server behind it.
-// A local player is signed in; the cloud store is the file that NODED_CLOUD names, in memory when that is unset.
+// A local player is signed in; the cloud store and the leaderboards are kept in the file that NODED_CLOUD names, in
+// memory when that is unset.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,14 +21,16 @@ namespace CloudOnce {
         public static event Action<bool> OnSignedInChanged;
         public static event Action<string[]> OnNewCloudValues;
 
-        // Signs in on a later frame, as the service answers, then synchronizes when cloud save is on.
+        // Signs in at once and, when cloud save is on, takes the cloud's newer values; there is no network to wait for.
+        // The events follow on a later frame, as the service's answer would.
         public static void Initialize(bool cloudSaveEnabled = true, bool autoSignIn = true) {
             CloudSaveEnabled = cloudSaveEnabled;
             if (!autoSignIn) return;
+            IsSignedIn = true;
+            string[] taken = Storage.Take();
             Host.Later(() => {
-                IsSignedIn = true;
                 OnSignedInChanged?.Invoke(true);
-                if (CloudSaveEnabled) Storage.Synchronize();
+                if (CloudSaveEnabled) Storage.Synchronize(taken);
             });
         }
 
@@ -49,17 +52,24 @@ namespace CloudOnce {
                 GameServer.Store(cloud);
             }
 
-            public static void Synchronize() {
+            // Sends the newer local values, takes the cloud's newer ones and tells of those and of the ones taken before.
+            public static void Synchronize(params string[] taken) {
                 Save();
-                if (!CloudSaveEnabled || !IsSignedIn) return;
+                string[] changed = taken.Union(Take()).ToArray();
+                if (changed.Length > 0) OnNewCloudValues?.Invoke(changed);
+            }
+
+            // Takes the cloud's newer values into the local store; gives their keys.
+            internal static string[] Take() {
                 var changed = new List<string>();
+                if (!CloudSaveEnabled || !IsSignedIn) return changed.ToArray();
                 foreach (KeyValuePair<string, GameServer.Entry> pair in GameServer.Load()) {
                     if (pair.Value.time > CloudPrefs.Local(pair.Key).time) {
                         CloudPrefs.SetLocal(pair.Key, pair.Value);
                         changed.Add(pair.Key);
                     }
                 }
-                if (changed.Count > 0) OnNewCloudValues?.Invoke(changed.ToArray());
+                return changed.ToArray();
             }
         }
     }
@@ -135,37 +145,51 @@ namespace CloudOnce {
         public static readonly UnifiedLeaderboard main = new UnifiedLeaderboard("main");
     }
 
-    // The game server: the cloud store and each leaderboard's best score per player.
+    // The game server: the cloud store's values and each leaderboard's best score per player, kept in the file that
+    // NODED_CLOUD names, in memory when that is unset.
     public static class GameServer {
         public class Entry {
             public string value;
             public long time;
         }
 
-        static Dictionary<string, Entry> memory = new Dictionary<string, Entry>();
-        static readonly Dictionary<string, Dictionary<string, long>> boards = new Dictionary<string, Dictionary<string, long>>();
+        class Data {
+            public Dictionary<string, Entry> values = new Dictionary<string, Entry>();
+            public Dictionary<string, Dictionary<string, long>> boards = new Dictionary<string, Dictionary<string, long>>();
+        }
+
+        static Data memory = new Data();
         static string StoreFile => Environment.GetEnvironmentVariable("NODED_CLOUD");
 
-        internal static Dictionary<string, Entry> Load() => string.IsNullOrEmpty(StoreFile) ? new Dictionary<string, Entry>(memory)
-            : File.Exists(StoreFile) ? JsonConvert.DeserializeObject<Dictionary<string, Entry>>(File.ReadAllText(StoreFile)) : new Dictionary<string, Entry>();
+        static Data Read() => string.IsNullOrEmpty(StoreFile) ? memory
+            : File.Exists(StoreFile) ? JsonConvert.DeserializeObject<Data>(File.ReadAllText(StoreFile)) : new Data();
+
+        static void Write(Data data) {
+            if (string.IsNullOrEmpty(StoreFile)) memory = data;
+            else File.WriteAllText(StoreFile, JsonConvert.SerializeObject(data, Formatting.Indented));
+        }
+
+        internal static Dictionary<string, Entry> Load() => new Dictionary<string, Entry>(Read().values);
 
         internal static void Store(Dictionary<string, Entry> cloud) {
-            if (string.IsNullOrEmpty(StoreFile)) memory = cloud;
-            else File.WriteAllText(StoreFile, JsonConvert.SerializeObject(cloud, Formatting.Indented));
+            Data data = Read();
+            data.values = cloud;
+            Write(data);
         }
 
         internal static void Submit(string board, string player, long score) {
-            if (!boards.TryGetValue(board, out Dictionary<string, long> scores)) boards[board] = scores = new Dictionary<string, long>();
+            Data data = Read();
+            if (!data.boards.TryGetValue(board, out Dictionary<string, long> scores)) data.boards[board] = scores = new Dictionary<string, long>();
             scores[player] = Math.Max(score, scores.TryGetValue(player, out long best) ? best : long.MinValue);
+            Write(data);
         }
 
         internal static int Rank(string board, string player) =>
-            boards.TryGetValue(board, out Dictionary<string, long> scores) && scores.TryGetValue(player, out long mine) ? 1 + scores.Values.Count(s => s > mine) : 0;
+            Read().boards.TryGetValue(board, out Dictionary<string, long> scores) && scores.TryGetValue(player, out long mine) ? 1 + scores.Values.Count(s => s > mine) : 0;
 
-        // Forgets what the in-memory store and the leaderboards hold, and locks the achievements again.
+        // Forgets what the in-memory store holds, and locks the achievements again.
         public static void Clear() {
-            memory = new Dictionary<string, Entry>();
-            boards.Clear();
+            memory = new Data();
             foreach (UnifiedAchievement achievement in UnifiedAchievement.all) {
                 achievement.IsUnlocked = false;
                 achievement.Progress = 0;

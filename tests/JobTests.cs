@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -136,35 +136,61 @@ public class JobTests {
         Assert.Contains("open https://twitter.com/PelbeTec", output);
     }
 
+    // The other players on the board score 2000; the player 1000 / 1 + 1000 / 2 for the two levels.
     [Fact]
-    public void TheRankShowsAfterASolveWhenTheAppResumes() {
-        Scene scene = Play.Fresh(Play.OneTap(1));
-        scene.Press("Shape1");
-        scene.Tap(1);
-        Text Rank() => scene.EndUI.GetComponentsInChildren<Text>().FirstOrDefault(t => t.name == "Rank");
-        Assert.Null(Rank());
-        Host.Pause(true);
-        Host.Pause(false);
-        scene.Settle();
-        Assert.Equal("Congratulations! You are #1 in the world", Rank().text);
+    public void TheRankShowsAfterASolveWhenTheAppResumesAndFromTheKeptScoresAtTheNextStart() {
+        object[] levels = { Play.OneTap(1), Play.Walker(2, 2) };
+        Play.InCloud(new { boards = new { main = new { } } }, file => {
+            void Others(int count) {
+                JObject cloud = JObject.Parse(File.ReadAllText(file));
+                JObject main = (JObject)cloud["boards"]["main"];
+                foreach (JProperty other in main.Properties().Where(p => p.Name != "local-player").ToList()) other.Remove();
+                for (int i = 0; i < count; i++) main["other" + i] = 2000;
+                File.WriteAllText(file, cloud.ToString());
+            }
+            void Resume() {
+                Host.Pause(true);
+                Host.Pause(false);
+            }
+            Others(10);
+            Scene scene = Play.Fresh(levels);
+            Text Rank() => scene.EndUI.GetComponentsInChildren<Text>().FirstOrDefault(t => t.name == "Rank");
+            scene.Press("Shape1");
+            scene.Tap(1);
+            scene.Press("Next");
+            scene.Tap(0);
+            scene.Tap(1);
+            Assert.Null(Rank());
+            Resume();
+            scene.Settle();
+            Assert.Equal("You are #11 in the world", Rank().text);
+            Assert.Equal(1500, (long)JObject.Parse(File.ReadAllText(file))["boards"]["main"]["local-player"]);
+
+            Others(2);
+            scene = Play.Again(levels);
+            scene.Press("Shape1");
+            scene.Tap(1);
+            Assert.Equal("Congratulations! You are #3 in the world", Rank().text);
+            Others(100);
+            Resume();
+            scene.Settle();
+            Assert.Null(Rank());
+        });
     }
 
     [Fact]
-    public void NewerProgressInTheCloudReplacesTheLocalProgressWhenICloudIsOn() {
+    public void TheProgressInTheCloudIsTakenAtStartWhenICloudIsOnEvenByANewInstall() {
         object[] levels = { Play.OneTap(1), Play.OneTap(2) };
-        string file = Path.GetTempFileName();
-        File.WriteAllText(file, JsonConvert.SerializeObject(new { Progress = new { value = Play.Progress((true, 1), (false, 0)), time = DateTime.UtcNow.AddDays(1).Ticks } }));
-        Environment.SetEnvironmentVariable("NODED_CLOUD", file);
-        try {
+        string progress = Play.Progress((true, 1), (false, 0));
+        Play.InCloud(new { values = new { Progress = new { value = progress, time = DateTime.UtcNow.AddDays(-1).Ticks } } }, file => {
             PlayerPrefs.DeleteAll();
             PlayerPrefs.SetInt("iCloud", 0);
             Assert.Equal("1", Play.Again(levels).Label("Shape1"));
             Scene scene = Play.Fresh(levels);
             Assert.Equal("1 | Perfect", scene.Label("Shape1"));
             Assert.Equal("2", scene.Label("Shape2"));
-        } finally {
-            Environment.SetEnvironmentVariable("NODED_CLOUD", null);
-        }
+            Assert.Equal(progress, (string)JObject.Parse(File.ReadAllText(file))["values"]["Progress"]["value"]);
+        });
     }
 
     [Fact]

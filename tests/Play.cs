@@ -61,6 +61,18 @@ static class Play {
         return output.ToString();
     }
 
+    // Runs with the cloud store in a new file that holds this.
+    public static void InCloud(object cloud, Action<string> run) {
+        string file = Path.GetTempFileName();
+        File.WriteAllText(file, JsonConvert.SerializeObject(cloud));
+        Environment.SetEnvironmentVariable("NODED_CLOUD", file);
+        try {
+            run(file);
+        } finally {
+            Environment.SetEnvironmentVariable("NODED_CLOUD", null);
+        }
+    }
+
     public static string Line(this Scene scene) => string.Join(" ", scene.Nodes.Select(n => ((Vector2)n.transform.position).ToString()));
 
     public static string Label(this Scene scene, string level) => Scene.Label(scene.LevelButtons().First(b => b.name == level).button);
