@@ -148,13 +148,14 @@ public class JobTests {
                 for (int i = 0; i < count; i++) main["other" + i] = 2000;
                 File.WriteAllText(file, cloud.ToString());
             }
-            void Resume() {
-                Host.Pause(true);
-                Host.Pause(false);
-            }
             Others(10);
             Scene scene = Play.Fresh(levels);
             Text Rank() => scene.EndUI.GetComponentsInChildren<Text>().FirstOrDefault(t => t.name == "Rank");
+            void Resume() {
+                Host.Pause(true);
+                Host.Pause(false);
+                scene.Settle();
+            }
             scene.Press("Shape1");
             scene.Tap(1);
             scene.Press("Next");
@@ -162,7 +163,6 @@ public class JobTests {
             scene.Tap(1);
             Assert.Null(Rank());
             Resume();
-            scene.Settle();
             Assert.Equal("You are #11 in the world", Rank().text);
             Assert.Equal(1500, (long)JObject.Parse(File.ReadAllText(file))["boards"]["main"]["local-player"]);
 
@@ -173,7 +173,6 @@ public class JobTests {
             Assert.Equal("Congratulations! You are #3 in the world", Rank().text);
             Others(100);
             Resume();
-            scene.Settle();
             Assert.Null(Rank());
         });
     }
@@ -214,7 +213,7 @@ public class JobTests {
         Assert.Equal("(0, 0) (2, 0) (1, 0) (0, 1)", string.Join(" ", scene.Levels.puzzles.puzzle[0].Nodes.Select(n => n.Node.ToString())));
         Assert.True(scene.EndUI.activeSelf);
 
-        scene = Play.Fresh(Play.Level(1, 1, new[] { Play.Node(-1, 0, -1, 0), Play.Node(0, 1, 0, -1), Play.Node(1, 0, 1, 0) }, floating: true));
+        scene = Play.Fresh(Play.OneTap(1, floating: true));
         scene.Puzzle.capture = true;
         Assert.Contains("capture 1.png", Play.Output(() => scene.Press("Shape1")));
         Assert.False(scene.Network.gameObject.activeSelf);

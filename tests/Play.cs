@@ -46,7 +46,8 @@ static class Play {
     public static object Walker(int name, int best, int menu = 0) => Level(name, best, new[] { Node(-1, -3), Node(0, -3) }, menu, goals: Goal(0.5f, -3.5f, 2, 1));
 
     // Shape levels solved by one tap on their middle node.
-    public static object OneTap(int name, int menu = 0) => Level(name, 1, new[] { Node(-1, 0, -1, 0), Node(0, 1, 0, -1), Node(1, 0, 1, 0) }, menu);
+    public static object OneTap(int name, int menu = 0, bool floating = false) =>
+        Level(name, 1, new[] { Node(-1, 0, -1, 0), Node(0, 1, 0, -1), Node(1, 0, 1, 0) }, menu, floating);
 
     // What the stand-ins print while this runs.
     public static string Output(Action run) {
