@@ -190,6 +190,12 @@ public class JobTests {
             Assert.Equal("2", scene.Label("Shape2"));
             Assert.Equal(progress, (string)JObject.Parse(File.ReadAllText(file))["values"]["Progress"]["value"]);
         });
+        // An older version's save, with fewer levels, stamped after this start by another phone's clock.
+        Play.InCloud(new { values = new { Progress = new { value = Play.Progress((true, 1)), time = DateTime.UtcNow.AddHours(1).Ticks } } }, file => {
+            Scene scene = Play.Fresh(levels);
+            Assert.Equal("1 | Perfect", scene.Label("Shape1"));
+            Assert.Equal("2", scene.Label("Shape2"));
+        });
     }
 
     [Fact]

@@ -345,6 +345,12 @@ public class LevelsJSON : MonoBehaviour {
         foreach (string key in id) {
             if (key == "Progress") {
                 JsonUtility.FromJsonOverwrite(CloudOnce.Internal.Utils.CloudOnceUtils.FromBase64StringToString(Progress), game);
+                if (game.progress.Length < puzzles.puzzle.Length) {
+                    System.Array.Resize(ref game.progress, puzzles.puzzle.Length);
+                    for (int i = 0; i < game.progress.Length; i++) {
+                        game.progress[i] = game.progress[i] ?? new Level();
+                    }
+                }
                 MenuRefresh();
             }
         }
