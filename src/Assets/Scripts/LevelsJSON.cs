@@ -193,15 +193,15 @@ public class LevelsJSON : MonoBehaviour {
         }
         ShapePieText.text = string.Format("{0}/{1}", Shapesolved, Shapetotal);
         if (Shapetotal > 0) {
-            ShapePie.fillAmount = (float)Shapesolved/(float)Shapetotal;
+            ShapePie.fillAmount = (float)Shapesolved/Shapetotal;
         }
         WalkPieText.text = string.Format("{0}/{1}", Walksolved, Walktotal);
         if (Walktotal > 0){
-            WalkPie.fillAmount = (float)Walksolved/(float)Walktotal;
+            WalkPie.fillAmount = (float)Walksolved/Walktotal;
         }
         ExpertPieText.text = string.Format("{0}/{1}", Expertsolved, Experttotal);
         if (Experttotal > 0){
-            ExpertPie.fillAmount = (float)Expertsolved/(float)Experttotal;
+            ExpertPie.fillAmount = (float)Expertsolved/Experttotal;
         }
         if (Shapesolved > 14 && Unlock1.activeSelf){
             Unlock1.SetActive(false);
@@ -268,7 +268,7 @@ public class LevelsJSON : MonoBehaviour {
             Perfect.text = string.Format(Lean.Localization.LeanLocalization.GetTranslationText("Perfect2"),string.Format(Lean.Localization.LeanLocalization.GetTranslationText("Moves"),puzzles.puzzle[PUZZLE].best));
         }
         EndPie.fillAmount = 0;
-        float temppercent = (float)puzzles.puzzle[PUZZLE].best/(float)move;
+        float temppercent = (float)puzzles.puzzle[PUZZLE].best/move;
         PercentText.text = string.Format(Lean.Localization.LeanLocalization.GetTranslationText("Percent"),(temppercent*100).ToString("F0"));
         EndPie.DOFillAmount(temppercent,2.0f).SetDelay(2.5f).SetEase(Ease.InOutSine);
         if (move < puzzles.puzzle[PUZZLE].best) {
@@ -310,10 +310,10 @@ public class LevelsJSON : MonoBehaviour {
         float LB_Score = 0;
         for(int i=0; i < game.progress.Length; i++){
             if (game.progress[i].solved && game.progress[i].moves>0){
-                LB_Score += 1000f / (float)game.progress[i].moves;
+                LB_Score += 1000f / game.progress[i].moves;
             }
         }
-        Leaderboards.main.SubmitScore((long)System.Convert.ToInt64(LB_Score));
+        Leaderboards.main.SubmitScore(System.Convert.ToInt64(LB_Score));
 
         if (puzzles.puzzle[PUZZLE].menu == MenuGroups.Shape && nextPuzzleShape != -1) {
             nextPuzzle = nextPuzzleShape;

@@ -272,7 +272,7 @@ public class Puzzle : MonoBehaviour
                     offset = Vector3.zero;
                 }
 
-                go = Instantiate(Prefabs[(int)nodes[i].NodeType], puzzleInit - test - offset, Quaternion.identity) as GameObject;
+                go = Instantiate(Prefabs[(int)nodes[i].NodeType], puzzleInit - test - offset, Quaternion.identity);
                 go.transform.SetParent(transform);
                 
                 go.GetComponentsInChildren<SpriteRenderer>()[0].color = NodeRingColor;
@@ -550,7 +550,7 @@ public class Puzzle : MonoBehaviour
             NodeNetwork.gameObject.SetActive(false);
             PreviewBG.gameObject.SetActive(false);
             previewLine.SetColor(Color.white);
-            DOVirtual.DelayedCall(2f, () => StartCoroutine(Capture((realID).ToString())));
+            DOVirtual.DelayedCall(2f, () => StartCoroutine(Capture(realID.ToString())));
         }
     }
 
@@ -811,7 +811,7 @@ public class Puzzle : MonoBehaviour
     {
         if (!finger.StartedOverGui)
         {
-            Collider2D col = Physics2D.OverlapPoint(finger.GetWorldPosition(1), (int)puzzleLayer);
+            Collider2D col = Physics2D.OverlapPoint(finger.GetWorldPosition(1), puzzleLayer);
 
             if (play && fingerId == -1 && col != null && selectedMarker == null)
             {
@@ -1160,7 +1160,7 @@ public class Puzzle : MonoBehaviour
     {
         if (play && fingerId != -1)
         {
-            Collider2D col = Physics2D.OverlapPoint(finger.GetWorldPosition(1), (int)puzzleLayer);
+            Collider2D col = Physics2D.OverlapPoint(finger.GetWorldPosition(1), puzzleLayer);
             if (GameManager.dash)
             {
                 if (finger.Index == fingerId && col && selectedMarker == col.name)
@@ -1323,7 +1323,7 @@ public class Puzzle : MonoBehaviour
     {
         if (play && finger.Index == fingerId)
         {
-            Collider2D col = Physics2D.OverlapPoint(finger.GetWorldPosition(1), (int)puzzleLayer);
+            Collider2D col = Physics2D.OverlapPoint(finger.GetWorldPosition(1), puzzleLayer);
             if (col && selectedMarker == col.name)
             {
                 if (getData.NodeType == LevelsJSON.NodeTypes.Actuator)
@@ -1453,7 +1453,7 @@ public class Puzzle : MonoBehaviour
         {
             if (floating)
             {
-                dummy = FindCentroid(linePoints) - (Vector3)puzzleInit;
+                dummy = FindCentroid(linePoints) - puzzleInit;
             }
             else
             {
@@ -1744,7 +1744,7 @@ public class Puzzle : MonoBehaviour
             {
                 for (int j = 0; j < nodes.Length; j++)
                 {
-                    nodes[j].Node = (Vector2)linePoints[j];
+                    nodes[j].Node = linePoints[j];
                 }
             }
 
@@ -1982,9 +1982,7 @@ public class Puzzle : MonoBehaviour
         float x = origin.x + radius * Mathf.Sin(handle);
         float y = origin.y + radius * Mathf.Cos(handle);
 
-        Vector3 circleCheck = new Vector3(x, y, 0);
-
-        return circleCheck;
+        return new Vector3(x, y, 0);
     }
 
     Vector3 FindCentroid(List<Vector3> targets, int targetId = -1, Vector3 targetPoint = default(Vector3), bool closed = false)
@@ -2046,9 +2044,7 @@ public class Puzzle : MonoBehaviour
             }
         }
 
-        Vector3 newTargetPoint = puzzleInit - (baseLine + (0.5f * (baseMax - baseLine)));
-
-        return newTargetPoint;
+        return puzzleInit - (baseLine + (0.5f * (baseMax - baseLine)));
     }
 
     Rect FindMinMax(List<Vector3> targets)
@@ -2095,9 +2091,7 @@ public class Puzzle : MonoBehaviour
             }
         }
 
-        Rect ret = new Rect(baseLine - square, (baseMax - baseLine) + (square * 2));
-
-        return ret;
+        return new Rect(baseLine - square, (baseMax - baseLine) + (square * 2));
     }
 
     public IEnumerator Capture(string PUZZLE)
