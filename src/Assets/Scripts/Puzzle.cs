@@ -21,7 +21,7 @@ public class Puzzle : MonoBehaviour
     public GameObject ShadowCam;
 
     VectorLine puzzleLine, selectionLine, previewLine;
-    bool closed, floating, strict, shapeMatch, play, prew, march;
+    bool closed, floating, strict, shapeMatch, play, preview, march;
     public bool allow;
     Nodes[] nodes;
     GameObject Obstacles;
@@ -47,7 +47,7 @@ public class Puzzle : MonoBehaviour
 
     Vector3 scaleUp = new Vector3(2, 2, 2);
     Vector3 targetPoint, baseTarget, puzzleInit = new Vector3(0f, -1.35f, 0f);
-    Vector3 test = Vector3.zero;
+    Vector3 centroidOffset = Vector3.zero;
 
     public GameObject[] Prefabs;
     public GameObject Lightning;
@@ -74,7 +74,7 @@ public class Puzzle : MonoBehaviour
 
     public Button NextButton;
 
-    NodeData getData;
+    NodeData selectedData;
 
     Vector3 originalPos;
 
@@ -93,7 +93,7 @@ public class Puzzle : MonoBehaviour
 
     bool[] usedx, usedi, usedx2, usedi2;
 
-    Vector2 dummy;
+    Vector2 solutionOffset;
     int solved, solvedrev, solved2, solvedrev2;
 
     bool[] usedxrev, usedirev, usedxrev2, usedirev2;
@@ -234,11 +234,11 @@ public class Puzzle : MonoBehaviour
             {
                 transform.localPosition = FindCentroid(linePoints);
                 puzzleReset = transform.localPosition;
-                test = Vector3.zero;
+                centroidOffset = Vector3.zero;
             }
             else
             {
-                test = FindCentroid(linePoints);
+                centroidOffset = FindCentroid(linePoints);
                 puzzleReset = transform.localPosition;
             }
 
@@ -272,7 +272,7 @@ public class Puzzle : MonoBehaviour
                     offset = Vector3.zero;
                 }
 
-                go = Instantiate(Prefabs[(int)nodes[i].NodeType], puzzleInit - test - offset, Quaternion.identity);
+                go = Instantiate(Prefabs[(int)nodes[i].NodeType], puzzleInit - centroidOffset - offset, Quaternion.identity);
                 go.transform.SetParent(transform);
                 
                 go.GetComponentsInChildren<SpriteRenderer>()[0].color = NodeRingColor;
@@ -306,7 +306,7 @@ public class Puzzle : MonoBehaviour
             for (int i = 0; i < linePoints.Count; i++)
             {
                 int j = i;
-                DOTween.To(() => linePoints[j], x => linePoints[j] = x, puzzleInit - transform.localPosition - test, elastoTime * 2).From().SetEase(Ease.OutBack).SetDelay(elastoTime * 2);
+                DOTween.To(() => linePoints[j], x => linePoints[j] = x, puzzleInit - transform.localPosition - centroidOffset, elastoTime * 2).From().SetEase(Ease.OutBack).SetDelay(elastoTime * 2);
             }
 
             DOVirtual.DelayedCall(elastoTime * 2, PlaySwoosh);
@@ -466,7 +466,7 @@ public class Puzzle : MonoBehaviour
 
         allow = false;
         play = true;
-        prew = false;
+        preview = false;
 
         GameUI.SetActive(true);
 
@@ -581,18 +581,18 @@ public class Puzzle : MonoBehaviour
                 if (floating)
                 {
                     PreviewBG.DOScale(0, elastoTime).SetEase(Ease.InBack);
-                    prew = true;
-                    test = Vector3.zero;
+                    preview = true;
+                    centroidOffset = Vector3.zero;
                 }
                 else
                 {
-                    prew = false;
-                    test = FindCentroid(linePoints);
+                    preview = false;
+                    centroidOffset = FindCentroid(linePoints);
                 }
 
                 for (int i = 0; i < nodeObj.Count; i++)
                 {
-                    nodeObj[i].transform.DOLocalMove(new Vector3(puzzleInit.x, puzzleInit.y, nodeObj[i].transform.localPosition.z) - transform.localPosition - test, elastoTime, false).SetEase(Ease.InBack);
+                    nodeObj[i].transform.DOLocalMove(new Vector3(puzzleInit.x, puzzleInit.y, nodeObj[i].transform.localPosition.z) - transform.localPosition - centroidOffset, elastoTime, false).SetEase(Ease.InBack);
                     nodeObj[i].GetComponentsInChildren<SpriteRenderer>()[0].DOFade(0f, elastoTime).SetDelay(elastoTime).SetEase(Ease.InQuad);
                     nodeObj[i].GetComponentsInChildren<SpriteRenderer>()[1].DOFade(0f, elastoTime).SetDelay(elastoTime).SetEase(Ease.InQuad);
                     nodeObj[i].GetComponentsInChildren<SpriteRenderer>()[2].DOFade(0f, elastoTime).SetDelay(elastoTime).SetEase(Ease.InQuad);
@@ -601,7 +601,7 @@ public class Puzzle : MonoBehaviour
                 for (int i = 0; i < linePoints.Count; i++)
                 {
                     int j = i;
-                    DOTween.To(() => linePoints[j], x => linePoints[j] = x, puzzleInit - transform.localPosition - test, elastoTime).SetEase(Ease.InBack);
+                    DOTween.To(() => linePoints[j], x => linePoints[j] = x, puzzleInit - transform.localPosition - centroidOffset, elastoTime).SetEase(Ease.InBack);
                 }
 
                 if (Obstacles)
@@ -670,7 +670,7 @@ public class Puzzle : MonoBehaviour
 
             allow = true;
             play = false;
-            prew = false;
+            preview = false;
         }
     }
 
@@ -679,7 +679,7 @@ public class Puzzle : MonoBehaviour
 
         allow = false;
         play = true;
-        prew = false;
+        preview = false;
 
         move = 0;
         MoveCounter.text = string.Format(LeanLocalization.GetTranslationText("Moves"), 0);
@@ -691,7 +691,7 @@ public class Puzzle : MonoBehaviour
 
         allow = false;
         play = false;
-        prew = false;
+        preview = false;
         march = false;
 
         PreviewBG.gameObject.SetActive(false);
@@ -771,7 +771,7 @@ public class Puzzle : MonoBehaviour
         }
     }
 
-    void PlayPop()
+    void PlaySwoop()
     {
         if (SfxSwop.enabled)
         {
@@ -794,7 +794,7 @@ public class Puzzle : MonoBehaviour
             puzzleLine.Draw3D();
         }
 
-        if (prew)
+        if (preview)
         {
             previewLine.Draw3D();
 
@@ -815,11 +815,11 @@ public class Puzzle : MonoBehaviour
 
             if (play && fingerId == -1 && col != null && selectedMarker == null)
             {
-                getData = col.GetComponent<NodeData>();
+                selectedData = col.GetComponent<NodeData>();
 
                 if (realID == 1)
                 {
-                    if (getData.id == 1)
+                    if (selectedData.id == 1)
                     {
                         if (TutTouch.gameObject.activeSelf)
                         {
@@ -840,12 +840,12 @@ public class Puzzle : MonoBehaviour
                     }
                 }
 
-                if (getData && getData.NodeType != LevelsJSON.NodeTypes.Anchor)
+                if (selectedData && selectedData.NodeType != LevelsJSON.NodeTypes.Anchor)
                 {
 
                     fingerId = finger.Index;
 
-                    closestIndex = getData.id;
+                    closestIndex = selectedData.id;
 
                     selectedMarker = col.name;
 
@@ -922,36 +922,36 @@ public class Puzzle : MonoBehaviour
 
                     myactuate.Clear();
 
-                    if (getData.NodeType == LevelsJSON.NodeTypes.Actuator)
+                    if (selectedData.NodeType == LevelsJSON.NodeTypes.Actuator)
                     {
                         List<Vector3> tempList = new List<Vector3>(linePoints);
-                        Vector3 tempTArg = targetPoint;
+                        Vector3 tempTarget = targetPoint;
                         int c_index = closestIndex;
-                        Vector3 std = Vector3.zero;
-                        for (int i = 0; i < getData.bolts.Count; i++)
+                        Vector3 tempBaseTarget = Vector3.zero;
+                        for (int i = 0; i < selectedData.bolts.Count; i++)
                         {
-                            myactuate.Add(getData.bolts[i].EndObject);
+                            myactuate.Add(selectedData.bolts[i].EndObject);
 
                             if (closed)
                             {
                                 if (c_index == 0 || c_index == tempList.Count - 1)
                                 {
-                                    tempList[0] = tempTArg;
-                                    tempList[tempList.Count - 1] = tempTArg;
+                                    tempList[0] = tempTarget;
+                                    tempList[tempList.Count - 1] = tempTarget;
                                 }
                                 else
                                 {
-                                    tempList[c_index] = tempTArg;
+                                    tempList[c_index] = tempTarget;
                                 }
                             }
                             else
                             {
-                                tempList[c_index] = tempTArg;
+                                tempList[c_index] = tempTarget;
                             }
 
                             int jj = (i + 1) * 4;
 
-                            c_index = getData.bolts[i].EndObject.GetComponent<NodeData>().id;
+                            c_index = selectedData.bolts[i].EndObject.GetComponent<NodeData>().id;
 
 
                             if (closed)
@@ -959,104 +959,104 @@ public class Puzzle : MonoBehaviour
                                 if (c_index == 0 || c_index == tempList.Count - 1)
                                 {
 
-                                    tempTArg = Vector3.Lerp(tempList[1], tempList[tempList.Count - 2], 0.5f);
-                                    tempTArg += tempTArg - tempList[c_index];
-                                    tempTArg /= gridSize;
-                                    tempTArg = new Vector3(Mathf.Round(tempTArg.x), Mathf.Round(tempTArg.y), Mathf.Round(tempTArg.z));
-                                    tempTArg *= gridSize;
+                                    tempTarget = Vector3.Lerp(tempList[1], tempList[tempList.Count - 2], 0.5f);
+                                    tempTarget += tempTarget - tempList[c_index];
+                                    tempTarget /= gridSize;
+                                    tempTarget = new Vector3(Mathf.Round(tempTarget.x), Mathf.Round(tempTarget.y), Mathf.Round(tempTarget.z));
+                                    tempTarget *= gridSize;
 
-                                    tempList[0] = tempTArg;
-                                    tempList[tempList.Count - 1] = tempTArg;
+                                    tempList[0] = tempTarget;
+                                    tempList[tempList.Count - 1] = tempTarget;
 
                                     if (Vector3.Distance(tempList[1], tempList[tempList.Count - 2]) > 0.01f)
                                     {
                                         selectionLine.points3[jj] = tempList[1] + transform.localPosition;
-                                        selectionLine.points3[jj + 1] = tempTArg + transform.localPosition;
+                                        selectionLine.points3[jj + 1] = tempTarget + transform.localPosition;
                                         selectionLine.points3[jj + 2] = tempList[tempList.Count - 2] + transform.localPosition;
-                                        selectionLine.points3[jj + 3] = tempTArg + transform.localPosition;
+                                        selectionLine.points3[jj + 3] = tempTarget + transform.localPosition;
                                     }
                                     else
                                     {
                                         selectionLine.points3[jj] = tempList[1] + transform.localPosition;
                                         selectionLine.points3[jj + 1] = tempList[tempList.Count - 2] + transform.localPosition;
-                                        selectionLine.points3[jj + 2] = tempTArg + transform.localPosition;
+                                        selectionLine.points3[jj + 2] = tempTarget + transform.localPosition;
                                         selectionLine.points3[jj + 3] = tempList[tempList.Count - 2] + transform.localPosition;
                                     }
                                 }
                                 else
                                 {
-                                    _ClosedLogic(jj, tempList, tempTArg, c_index);
+                                    _ClosedLogic(jj, tempList, tempTarget, c_index);
                                 }
                             }
                             else
                             {
-                                _ClosedLogic(jj, tempList, tempTArg, c_index);
+                                _ClosedLogic(jj, tempList, tempTarget, c_index);
                             }
 
                             void _ClosedLogic(int jx, List<Vector3> TL, Vector3 TT, int CI)
                             {
                                 if (CI == 0)
                                 {
-                                    tempTArg = tempList[CI + 1];
-                                    tempTArg += tempTArg - tempList[CI];
-                                    tempTArg /= gridSize;
-                                    tempTArg = new Vector3(Mathf.Round(tempTArg.x), Mathf.Round(tempTArg.y), Mathf.Round(tempTArg.z));
-                                    tempTArg *= gridSize;
+                                    tempTarget = tempList[CI + 1];
+                                    tempTarget += tempTarget - tempList[CI];
+                                    tempTarget /= gridSize;
+                                    tempTarget = new Vector3(Mathf.Round(tempTarget.x), Mathf.Round(tempTarget.y), Mathf.Round(tempTarget.z));
+                                    tempTarget *= gridSize;
 
-                                    tempList[CI] = tempTArg;
+                                    tempList[CI] = tempTarget;
 
                                     selectionLine.points3[jj] = tempList[CI + 1] + transform.localPosition;
-                                    selectionLine.points3[jj + 1] = tempTArg + transform.localPosition;
+                                    selectionLine.points3[jj + 1] = tempTarget + transform.localPosition;
                                 }
                                 else if (CI == tempList.Count - 1)
                                 {
-                                    tempTArg = tempList[CI - 1];
-                                    tempTArg += tempTArg - tempList[CI];
-                                    tempTArg /= gridSize;
-                                    tempTArg = new Vector3(Mathf.Round(tempTArg.x), Mathf.Round(tempTArg.y), Mathf.Round(tempTArg.z));
-                                    tempTArg *= gridSize;
+                                    tempTarget = tempList[CI - 1];
+                                    tempTarget += tempTarget - tempList[CI];
+                                    tempTarget /= gridSize;
+                                    tempTarget = new Vector3(Mathf.Round(tempTarget.x), Mathf.Round(tempTarget.y), Mathf.Round(tempTarget.z));
+                                    tempTarget *= gridSize;
 
-                                    tempList[CI] = tempTArg;
+                                    tempList[CI] = tempTarget;
 
                                     selectionLine.points3[jj] = tempList[CI - 1] + transform.localPosition;
-                                    selectionLine.points3[jj + 1] = tempTArg + transform.localPosition;
+                                    selectionLine.points3[jj + 1] = tempTarget + transform.localPosition;
                                 }
                                 else
                                 {
-                                    tempTArg = Vector3.Lerp(tempList[CI - 1], tempList[CI + 1], 0.5f);
-                                    tempTArg += tempTArg - tempList[CI];
-                                    tempTArg /= gridSize;
-                                    tempTArg = new Vector3(Mathf.Round(tempTArg.x), Mathf.Round(tempTArg.y), Mathf.Round(tempTArg.z));
-                                    tempTArg *= gridSize;
+                                    tempTarget = Vector3.Lerp(tempList[CI - 1], tempList[CI + 1], 0.5f);
+                                    tempTarget += tempTarget - tempList[CI];
+                                    tempTarget /= gridSize;
+                                    tempTarget = new Vector3(Mathf.Round(tempTarget.x), Mathf.Round(tempTarget.y), Mathf.Round(tempTarget.z));
+                                    tempTarget *= gridSize;
 
-                                    tempList[CI] = tempTArg;
+                                    tempList[CI] = tempTarget;
 
                                     if (Vector3.Distance(tempList[CI - 1], tempList[CI + 1]) > 0.01f)
                                     {
                                         selectionLine.points3[jj] = tempList[CI - 1] + transform.localPosition;
-                                        selectionLine.points3[jj + 1] = tempTArg + transform.localPosition;
+                                        selectionLine.points3[jj + 1] = tempTarget + transform.localPosition;
                                         selectionLine.points3[jj + 2] = tempList[CI + 1] + transform.localPosition;
-                                        selectionLine.points3[jj + 3] = tempTArg + transform.localPosition;
+                                        selectionLine.points3[jj + 3] = tempTarget + transform.localPosition;
                                     }
                                     else
                                     {
                                         selectionLine.points3[jj] = tempList[CI - 1] + transform.localPosition;
-                                        selectionLine.points3[jj + 1] = tempTArg + transform.localPosition;
+                                        selectionLine.points3[jj + 1] = tempTarget + transform.localPosition;
                                     }
                                 }
                             }
 
                             if (floating)
                             {
-                                std = FindCentroid(tempList, c_index, tempTArg, closed);
+                                tempBaseTarget = FindCentroid(tempList, c_index, tempTarget, closed);
                             }
 
-                            if (Physics2D.Linecast(selectionLine.points3[jj + 1] + (std - transform.localPosition), selectionLine.points3[jj] + (std - transform.localPosition), obstacles).collider != null)
+                            if (Physics2D.Linecast(selectionLine.points3[jj + 1] + (tempBaseTarget - transform.localPosition), selectionLine.points3[jj] + (tempBaseTarget - transform.localPosition), obstacles).collider != null)
                             {
                                 canMove = false;
                             }
 
-                            if (Physics2D.Linecast(selectionLine.points3[jj + 2] + (std - transform.localPosition), selectionLine.points3[jj + 3] + (std - transform.localPosition), obstacles).collider != null)
+                            if (Physics2D.Linecast(selectionLine.points3[jj + 2] + (tempBaseTarget - transform.localPosition), selectionLine.points3[jj + 3] + (tempBaseTarget - transform.localPosition), obstacles).collider != null)
                             {
                                 canMove = false;
                             }
@@ -1182,15 +1182,15 @@ public class Puzzle : MonoBehaviour
                         {
                             SfxSwoosh.Play();
                         }
-                        if (getData.NodeType == LevelsJSON.NodeTypes.Actuator)
+                        if (selectedData.NodeType == LevelsJSON.NodeTypes.Actuator)
                         {
-                            if (SfxActuator.enabled && !SfxActuator.isPlaying && getData.bolts.Count > 0)
+                            if (SfxActuator.enabled && !SfxActuator.isPlaying && selectedData.bolts.Count > 0)
                             {
                                 SfxActuator.Play();
                             }
-                            for (int i = 0; i < getData.bolts.Count; i++)
+                            for (int i = 0; i < selectedData.bolts.Count; i++)
                             {
-                                getData.bolts[i].ManualMode = false;
+                                selectedData.bolts[i].ManualMode = false;
                             }
                         }
 
@@ -1217,9 +1217,9 @@ public class Puzzle : MonoBehaviour
                             {
                                 SfxActuator.Stop();
                             }
-                            for (int i = 0; i < getData.bolts.Count; i++)
+                            for (int i = 0; i < selectedData.bolts.Count; i++)
                             {
-                                getData.bolts[i].ManualMode = true;
+                                selectedData.bolts[i].ManualMode = true;
                             }
                         }
                     }
@@ -1271,15 +1271,15 @@ public class Puzzle : MonoBehaviour
                             SfxSwoosh.Play();
                         }
                     }
-                    if (getData.NodeType == LevelsJSON.NodeTypes.Actuator)
+                    if (selectedData.NodeType == LevelsJSON.NodeTypes.Actuator)
                     {
-                        if (SfxActuator.enabled && !SfxActuator.isPlaying && getData.bolts.Count > 0)
+                        if (SfxActuator.enabled && !SfxActuator.isPlaying && selectedData.bolts.Count > 0)
                         {
                             SfxActuator.Play();
                         }
-                        for (int i = 0; i < getData.bolts.Count; i++)
+                        for (int i = 0; i < selectedData.bolts.Count; i++)
                         {
-                            getData.bolts[i].ManualMode = false;
+                            selectedData.bolts[i].ManualMode = false;
                         }
                     }
 
@@ -1309,9 +1309,9 @@ public class Puzzle : MonoBehaviour
                         {
                             SfxActuator.Stop();
                         }
-                        for (int i = 0; i < getData.bolts.Count; i++)
+                        for (int i = 0; i < selectedData.bolts.Count; i++)
                         {
-                            getData.bolts[i].ManualMode = true;
+                            selectedData.bolts[i].ManualMode = true;
                         }
                     }
                 }
@@ -1326,15 +1326,15 @@ public class Puzzle : MonoBehaviour
             Collider2D col = Physics2D.OverlapPoint(finger.GetWorldPosition(1), puzzleLayer);
             if (col && selectedMarker == col.name)
             {
-                if (getData.NodeType == LevelsJSON.NodeTypes.Actuator)
+                if (selectedData.NodeType == LevelsJSON.NodeTypes.Actuator)
                 {
                     if (SfxActuator.enabled && SfxActuator.isPlaying)
                     {
                         SfxActuator.Stop();
                     }
-                    for (int i = 0; i < getData.bolts.Count; i++)
+                    for (int i = 0; i < selectedData.bolts.Count; i++)
                     {
-                        getData.bolts[i].ManualMode = true;
+                        selectedData.bolts[i].ManualMode = true;
                     }
                 }
                 if (SfxSwoosh.enabled && SfxSwoosh.isPlaying)
@@ -1379,7 +1379,7 @@ public class Puzzle : MonoBehaviour
                     {
                         if (closestIndex == 0 || closestIndex == linePoints.Count - 1)
                         {
-                            col.transform.DOLocalMove(new Vector3(targetPoint.x, targetPoint.y, -nodeObj.Count * .01f), elastoTime, false).SetEase(easeType).OnPlay(PlayPop);
+                            col.transform.DOLocalMove(new Vector3(targetPoint.x, targetPoint.y, -nodeObj.Count * .01f), elastoTime, false).SetEase(easeType).OnPlay(PlaySwoop);
                             DOTween.To(() => linePoints[0], x => linePoints[0] = x, targetPoint, elastoTime).SetEase(easeType);
                             DOTween.To(() => linePoints[linePoints.Count - 1], x => linePoints[linePoints.Count - 1] = x, targetPoint, elastoTime).SetEase(easeType);
                         }
@@ -1422,12 +1422,12 @@ public class Puzzle : MonoBehaviour
 
             fingerId = -1;
             selectedMarker = null;
-            getData = null;
+            selectedData = null;
         }
 
         void ClosedFinger(Collider2D c, Vector3 t)
         {
-            c.transform.DOLocalMove(new Vector3(t.x, t.y, -nodeObj.Count * .01f), elastoTime, false).SetEase(easeType).OnPlay(PlayPop);
+            c.transform.DOLocalMove(new Vector3(t.x, t.y, -nodeObj.Count * .01f), elastoTime, false).SetEase(easeType).OnPlay(PlaySwoop);
             DOTween.To(() => linePoints[closestIndex], x => linePoints[closestIndex] = x, t, elastoTime).SetEase(easeType);
         }
     }
@@ -1453,11 +1453,11 @@ public class Puzzle : MonoBehaviour
         {
             if (floating)
             {
-                dummy = FindCentroid(linePoints) - puzzleInit;
+                solutionOffset = FindCentroid(linePoints) - puzzleInit;
             }
             else
             {
-                dummy = Vector2.zero;
+                solutionOffset = Vector2.zero;
             }
 
             usedx = new bool[nodes.Length];
@@ -1472,7 +1472,7 @@ public class Puzzle : MonoBehaviour
                 usedxrev2 = new bool[nodes.Length];
                 usedirev2 = new bool[nodes.Length];
 
-                if (((Vector2)linePoints[0] + dummy == nodes[0].Solution && (Vector2)linePoints[nodes.Length - 1] + dummy == nodes[nodes.Length - 1].Solution) || ((Vector2)linePoints[0] + dummy == nodes[nodes.Length - 1].Solution && (Vector2)linePoints[nodes.Length - 1] + dummy == nodes[0].Solution))
+                if (((Vector2)linePoints[0] + solutionOffset == nodes[0].Solution && (Vector2)linePoints[nodes.Length - 1] + solutionOffset == nodes[nodes.Length - 1].Solution) || ((Vector2)linePoints[0] + solutionOffset == nodes[nodes.Length - 1].Solution && (Vector2)linePoints[nodes.Length - 1] + solutionOffset == nodes[0].Solution))
                 {
                     solved = 2;
                     usedx[0] = true;
@@ -1485,7 +1485,7 @@ public class Puzzle : MonoBehaviour
                     usedirev[0] = true;
                     usedirev[nodes.Length - 1] = true;
                 }
-                if ((nodes[0].Solution2 != Vector2.zero && (Vector2)linePoints[0] + dummy == nodes[0].Solution2 && (Vector2)linePoints[nodes.Length - 1] + dummy == nodes[nodes.Length - 1].Solution2) || (nodes[nodes.Length - 1].Solution2 != Vector2.zero && (Vector2)linePoints[0] + dummy == nodes[nodes.Length - 1].Solution2 && (Vector2)linePoints[nodes.Length - 1] + dummy == nodes[0].Solution2))
+                if ((nodes[0].Solution2 != Vector2.zero && (Vector2)linePoints[0] + solutionOffset == nodes[0].Solution2 && (Vector2)linePoints[nodes.Length - 1] + solutionOffset == nodes[nodes.Length - 1].Solution2) || (nodes[nodes.Length - 1].Solution2 != Vector2.zero && (Vector2)linePoints[0] + solutionOffset == nodes[nodes.Length - 1].Solution2 && (Vector2)linePoints[nodes.Length - 1] + solutionOffset == nodes[0].Solution2))
                 {
                     solved2 = 2;
                     usedx2[0] = true;
@@ -1505,7 +1505,7 @@ public class Puzzle : MonoBehaviour
                     {
                         for (int j = 0; j < nodes.Length; j++)
                         {
-                            nodes[j].Solution = (Vector2)linePoints[j] + dummy;
+                            nodes[j].Solution = (Vector2)linePoints[j] + solutionOffset;
                         }
                     }
                 }
@@ -1516,7 +1516,7 @@ public class Puzzle : MonoBehaviour
                     {
                         for (int j = 0; j < nodes.Length; j++)
                         {
-                            nodes[j].Node = (Vector2)linePoints[j] + dummy;
+                            nodes[j].Node = (Vector2)linePoints[j] + solutionOffset;
                         }
                     }
                 }
@@ -1532,13 +1532,13 @@ public class Puzzle : MonoBehaviour
                             float angle = Vector2.Angle(linePoints[(nodes.Length + j - 1) % nodes.Length] - linePoints[j], linePoints[(j + 1) % nodes.Length] - linePoints[j]);
                             if (angle != 180)
                             {
-                                if ((Vector2)linePoints[j] + dummy == nodes[i].Solution && !usedi[j] && !usedx[i])
+                                if ((Vector2)linePoints[j] + solutionOffset == nodes[i].Solution && !usedi[j] && !usedx[i])
                                 {
                                     solved += 1;
                                     usedx[i] = true;
                                     usedi[j] = true;
                                 }
-                                else if ((Vector2)linePoints[j] + dummy == nodes[i].Solution * -1 && !usedirev[j] && !usedxrev[i])
+                                else if ((Vector2)linePoints[j] + solutionOffset == nodes[i].Solution * -1 && !usedirev[j] && !usedxrev[i])
                                 {
                                     solvedrev += 1;
                                     usedxrev[i] = true;
@@ -1552,13 +1552,13 @@ public class Puzzle : MonoBehaviour
                         }
                         else
                         {
-                            if ((Vector2)linePoints[j] + dummy == nodes[i].Solution && !usedi[j] && !usedx[i])
+                            if ((Vector2)linePoints[j] + solutionOffset == nodes[i].Solution && !usedi[j] && !usedx[i])
                             {
                                 solved += 1;
                                 usedx[i] = true;
                                 usedi[j] = true;
                             }
-                            else if ((Vector2)linePoints[j] + dummy == nodes[i].Solution * -1 && !usedirev[j] && !usedxrev[i])
+                            else if ((Vector2)linePoints[j] + solutionOffset == nodes[i].Solution * -1 && !usedirev[j] && !usedxrev[i])
                             {
                                 solvedrev += 1;
                                 usedxrev[i] = true;
@@ -1578,13 +1578,13 @@ public class Puzzle : MonoBehaviour
                             float angle2 = Vector2.Angle(linePoints[(nodes.Length + j - 1) % nodes.Length] - linePoints[j], linePoints[(j + 1) % nodes.Length] - linePoints[j]);
                             if (angle2 != 180)
                             {
-                                if (nodes[i].Solution2 != Vector2.zero && (Vector2)linePoints[j] + dummy == nodes[i].Solution2 && !usedi2[j] && !usedx2[i])
+                                if (nodes[i].Solution2 != Vector2.zero && (Vector2)linePoints[j] + solutionOffset == nodes[i].Solution2 && !usedi2[j] && !usedx2[i])
                                 {
                                     solved2 += 1;
                                     usedx2[i] = true;
                                     usedi2[j] = true;
                                 }
-                                else if (nodes[i].Solution2 != Vector2.zero && (Vector2)linePoints[j] + dummy == nodes[i].Solution2 * -1 && !usedirev2[j] && !usedxrev2[i])
+                                else if (nodes[i].Solution2 != Vector2.zero && (Vector2)linePoints[j] + solutionOffset == nodes[i].Solution2 * -1 && !usedirev2[j] && !usedxrev2[i])
                                 {
                                     solvedrev2 += 1;
                                     usedxrev2[i] = true;
@@ -1598,13 +1598,13 @@ public class Puzzle : MonoBehaviour
                         }
                         else
                         {
-                            if (nodes[i].Solution2 != Vector2.zero && (Vector2)linePoints[j] + dummy == nodes[i].Solution2 && !usedi2[j] && !usedx2[i])
+                            if (nodes[i].Solution2 != Vector2.zero && (Vector2)linePoints[j] + solutionOffset == nodes[i].Solution2 && !usedi2[j] && !usedx2[i])
                             {
                                 solved2 += 1;
                                 usedx2[i] = true;
                                 usedi2[j] = true;
                             }
-                            else if (nodes[i].Solution2 != Vector2.zero && (Vector2)linePoints[j] + dummy == nodes[i].Solution2 * -1 && !usedirev2[j] && !usedxrev2[i])
+                            else if (nodes[i].Solution2 != Vector2.zero && (Vector2)linePoints[j] + solutionOffset == nodes[i].Solution2 * -1 && !usedirev2[j] && !usedxrev2[i])
                             {
                                 solvedrev2 += 1;
                                 usedxrev2[i] = true;
@@ -1641,13 +1641,13 @@ public class Puzzle : MonoBehaviour
                     {
                         if (WRITE_WALUES && i == 0)
                         {
-                            nodes[j].Solution = (Vector2)linePoints[j] + dummy;
+                            nodes[j].Solution = (Vector2)linePoints[j] + solutionOffset;
 
                         }
 
                         if (WRITE_BACKWARDS && i == 0)
                         {
-                            nodes[j].Node = (Vector2)linePoints[j] + dummy;
+                            nodes[j].Node = (Vector2)linePoints[j] + solutionOffset;
                         }
 
                         if (Levels.puzzles.puzzle[PUZZLE].straightLines > 0)
@@ -1655,7 +1655,7 @@ public class Puzzle : MonoBehaviour
                             float angle = Vector2.Angle(linePoints[(nodes.Length + j - 1) % nodes.Length] - linePoints[j], linePoints[(j + 1) % nodes.Length] - linePoints[j]);
                             if (angle != 180)
                             {
-                                if (!usedx[i] && !usedi[j] && (Vector2)linePoints[j] + dummy == nodes[i].Solution)
+                                if (!usedx[i] && !usedi[j] && (Vector2)linePoints[j] + solutionOffset == nodes[i].Solution)
                                 {
                                     solved += 1;
                                     usedx[i] = true;
@@ -1663,7 +1663,7 @@ public class Puzzle : MonoBehaviour
                                 }
                                 if (nodes[i].Solution2 != Vector2.zero)
                                 {
-                                    if (!usedx2[i] && !usedi2[j] && (Vector2)linePoints[j] + dummy == nodes[i].Solution2)
+                                    if (!usedx2[i] && !usedi2[j] && (Vector2)linePoints[j] + solutionOffset == nodes[i].Solution2)
                                     {
                                         solved2 += 1;
                                         usedx2[i] = true;
@@ -1678,7 +1678,7 @@ public class Puzzle : MonoBehaviour
                         }
                         else
                         {
-                            if (!usedx[i] && !usedi[j] && (Vector2)linePoints[j] + dummy == nodes[i].Solution)
+                            if (!usedx[i] && !usedi[j] && (Vector2)linePoints[j] + solutionOffset == nodes[i].Solution)
                             {
                                 solved += 1;
                                 usedx[i] = true;
@@ -1686,7 +1686,7 @@ public class Puzzle : MonoBehaviour
                             }
                             else if (nodes[i].Solution2 != Vector2.zero)
                             {
-                                if (!usedx2[i] && !usedi2[j] && (Vector2)linePoints[j] + dummy == nodes[i].Solution2)
+                                if (!usedx2[i] && !usedi2[j] && (Vector2)linePoints[j] + solutionOffset == nodes[i].Solution2)
                                 {
                                     solved2 += 1;
                                     usedx2[i] = true;
@@ -1704,7 +1704,7 @@ public class Puzzle : MonoBehaviour
                         solved = 0;
                         for (int j = 0; j < nodes.Length; j++)
                         {
-                            if ((Vector2)linePoints[j] + dummy == nodes[(i + j) % nodes.Length].Solution)
+                            if ((Vector2)linePoints[j] + solutionOffset == nodes[(i + j) % nodes.Length].Solution)
                             {
                                 solved += 1;
                             }
@@ -1902,7 +1902,7 @@ public class Puzzle : MonoBehaviour
                 {
                     if (ClosestIndex == 0 || ClosestIndex == linePoints.Count - 1)
                     {
-                        myactuate[i].transform.DOLocalMove(new Vector3(TargetP.x, TargetP.y, myactuate[i].transform.localPosition.z), elastoTime, false).SetEase(easeType).OnPlay(PlayPop);
+                        myactuate[i].transform.DOLocalMove(new Vector3(TargetP.x, TargetP.y, myactuate[i].transform.localPosition.z), elastoTime, false).SetEase(easeType).OnPlay(PlaySwoop);
                         DOTween.To(() => linePoints[0], x => linePoints[0] = x, TargetP, elastoTime).SetEase(easeType);
                         DOTween.To(() => linePoints[linePoints.Count - 1], x => linePoints[linePoints.Count - 1] = x, TargetP, elastoTime).SetEase(easeType);
                     }
@@ -1964,7 +1964,7 @@ public class Puzzle : MonoBehaviour
 
                 void ClosedActuatorMove(int ja, Vector3 tp)
                 {
-                    myactuate[i].transform.DOLocalMove(new Vector3(tp.x, tp.y, myactuate[i].transform.localPosition.z), elastoTime, false).SetEase(easeType).OnPlay(PlayPop);
+                    myactuate[i].transform.DOLocalMove(new Vector3(tp.x, tp.y, myactuate[i].transform.localPosition.z), elastoTime, false).SetEase(easeType).OnPlay(PlaySwoop);
                     DOTween.To(() => linePoints[ja], x => linePoints[ja] = x, tp, elastoTime).SetEase(easeType);
                 }
             }
@@ -2094,10 +2094,10 @@ public class Puzzle : MonoBehaviour
         return new Rect(baseLine - square, (baseMax - baseLine) + (square * 2));
     }
 
-    public IEnumerator Capture(string PUZZLE)
+    public IEnumerator Capture(string fileName)
     {
         yield return new WaitForEndOfFrame();
-        zzTransparencyCapture.captureScreenshot(PUZZLE + ".png");
+        zzTransparencyCapture.captureScreenshot(fileName + ".png");
     }
 
 }
