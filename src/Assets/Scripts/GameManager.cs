@@ -259,11 +259,11 @@ public class GameManager : MonoBehaviour {
         float Rating = 0;
         int SolvedLevels = 0;
         for (int i = 0; i < LJ.puzzles.puzzle.Length; i++) {
-            int ii = int.Parse(LJ.puzzles.puzzle[i].Name) - 1;
+            int progressIndex = int.Parse(LJ.puzzles.puzzle[i].Name) - 1;
 
-            if (LJ.game.progress[ii].solved && LJ.game.progress[ii].moves > 0) {
+            if (LJ.game.progress[progressIndex].solved && LJ.game.progress[progressIndex].moves > 0) {
                 SolvedLevels++;
-                Rating += 1000f / LJ.game.progress[ii].moves;
+                Rating += 1000f / LJ.game.progress[progressIndex].moves;
             }
         }
 

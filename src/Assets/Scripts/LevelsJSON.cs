@@ -101,7 +101,7 @@ public class LevelsJSON : MonoBehaviour {
         for(int i=0; i<puzzles.puzzle.Length; i++){
             int level = 0;
             buttonLocked = false;
-            int arrayname = int.Parse(puzzles.puzzle[i].Name)-1;
+            int progressIndex = int.Parse(puzzles.puzzle[i].Name)-1;
             if (puzzles.puzzle[i].menu == MenuGroups.Shape) {
                 Shapetotal++;
                 level = Shapetotal;
@@ -112,29 +112,29 @@ public class LevelsJSON : MonoBehaviour {
                 Experttotal++;
                 level = Experttotal;
             }
-            if(game.progress[arrayname].solved == true){
+            if(game.progress[progressIndex].solved == true){
                 buttons[i].GetComponent<Image>().color = solvedColor;
-                if (game.progress[arrayname].moves <= puzzles.puzzle[i].best) {
+                if (game.progress[progressIndex].moves <= puzzles.puzzle[i].best) {
                     buttons[i].transform.GetChild(1).GetComponent<Text>().text = Lean.Localization.LeanLocalization.GetTranslationText("Perfect");
-                } else if (game.progress[arrayname].moves == 1) {
+                } else if (game.progress[progressIndex].moves == 1) {
                     buttons[i].transform.GetChild(1).GetComponent<Text>().text = Lean.Localization.LeanLocalization.GetTranslationText("Move");
                 } else {
-                    buttons[i].transform.GetChild(1).GetComponent<Text>().text = string.Format(Lean.Localization.LeanLocalization.GetTranslationText("Moves"), game.progress[arrayname].moves);
+                    buttons[i].transform.GetChild(1).GetComponent<Text>().text = string.Format(Lean.Localization.LeanLocalization.GetTranslationText("Moves"), game.progress[progressIndex].moves);
                 }
                 buttons[i].transform.GetChild(1).GetComponent<Text>().enabled = true;
                 if (puzzles.puzzle[i].menu == MenuGroups.Shape) {
                     Shapesolved++;
-                    if (game.progress[arrayname].moves <= puzzles.puzzle[i].best) {
+                    if (game.progress[progressIndex].moves <= puzzles.puzzle[i].best) {
                         S_Perfectsolved++;
                     }
                 } else if (puzzles.puzzle[i].menu == MenuGroups.Walk) {
                     Walksolved++;
-                    if (game.progress[arrayname].moves <= puzzles.puzzle[i].best) {
+                    if (game.progress[progressIndex].moves <= puzzles.puzzle[i].best) {
                         W_Perfectsolved++;
                     }
                 } else {
                     Expertsolved++;
-                    if (game.progress[arrayname].moves <= puzzles.puzzle[i].best) {
+                    if (game.progress[progressIndex].moves <= puzzles.puzzle[i].best) {
                         E_Perfectsolved++;
                     }
                 }
@@ -170,13 +170,13 @@ public class LevelsJSON : MonoBehaviour {
                 if(puzzles.puzzle[i].PuzzleFloating && puzzles.puzzle[i].ID != null){
                     buttons[i].transform.GetChild(2).GetComponent<Image>().enabled = true;
                     buttons[i].transform.GetChild(2).GetComponent<Image>().sprite = puzzles.puzzle[i].ID;
-                    if(game.progress[arrayname].solved == true){
+                    if(game.progress[progressIndex].solved == true){
                         buttons[i].transform.GetChild(2).GetComponent<Image>().color = lineColor;
                     }
                 } else {
                     buttons[i].transform.GetChild(0).GetComponent<Text>().enabled = true;
                     buttons[i].transform.GetChild(0).GetComponent<Text>().text = level.ToString();
-                    if(game.progress[arrayname].solved == true){
+                    if(game.progress[progressIndex].solved == true){
                         buttons[i].transform.GetChild(0).GetComponent<Text>().color = lineColor;
                     }
                 }
@@ -254,7 +254,7 @@ public class LevelsJSON : MonoBehaviour {
     };
     private Dictionary<string, object> dict = new Dictionary<string, object>();
     public void ScoreCheck (int PUZZLE, int move) {
-        int x = int.Parse(puzzles.puzzle[PUZZLE].Name)-1;
+        int progressIndex = int.Parse(puzzles.puzzle[PUZZLE].Name)-1;
         Best.gameObject.SetActive(false);
         Previous.gameObject.SetActive(false);
         if (move > 1) {
@@ -280,24 +280,24 @@ public class LevelsJSON : MonoBehaviour {
         } else if (move == puzzles.puzzle[PUZZLE].best) {
             Best.gameObject.SetActive(true);
             Best.text = Lean.Localization.LeanLocalization.GetTranslationText("Perfect");
-        } else if (game.progress[x].moves == 0) {
+        } else if (game.progress[progressIndex].moves == 0) {
             Previous.gameObject.SetActive(true);
             Previous.text = Lean.Localization.LeanLocalization.GetTranslationText("LevelComplete");
-        } else if (move < game.progress[x].moves) {
+        } else if (move < game.progress[progressIndex].moves) {
             Best.gameObject.SetActive(true);
             Best.text = Lean.Localization.LeanLocalization.GetTranslationText("Best");
         } else {
             Previous.gameObject.SetActive(true);
-            Previous.text = string.Format(Lean.Localization.LeanLocalization.GetTranslationText("Previous"), game.progress[x].moves);
+            Previous.text = string.Format(Lean.Localization.LeanLocalization.GetTranslationText("Previous"), game.progress[progressIndex].moves);
         }
         bool SolveChange = false;
-        if (game.progress[x].moves == 0 || move < game.progress[x].moves) {
-            game.progress[x].moves = move;
+        if (game.progress[progressIndex].moves == 0 || move < game.progress[progressIndex].moves) {
+            game.progress[progressIndex].moves = move;
             DOVirtual.DelayedCall(2.5f, ()=>{NodeNetwork.LightUP();}, true);
             SolveChange = true;
         }
-        if (game.progress[x].solved==false){
-            game.progress[x].solved = true;
+        if (game.progress[progressIndex].solved==false){
+            game.progress[progressIndex].solved = true;
             SolveChange = true;
             MenuRefresh(true);
         } else if(SolveChange==true) {
