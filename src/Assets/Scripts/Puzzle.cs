@@ -1432,7 +1432,7 @@ public class Puzzle : MonoBehaviour
         }
     }
 
-    void StopR()
+    void EndMove()
     {
         allow = false;
         play = true;
@@ -1923,7 +1923,7 @@ public class Puzzle : MonoBehaviour
 
                 if (i == myactuate.Count - 1)
                 {
-                    DOVirtual.DelayedCall(elastoTime + 0.1f, StopR);
+                    DOVirtual.DelayedCall(elastoTime + 0.1f, EndMove);
                 }
                 else
                 {
@@ -1971,16 +1971,16 @@ public class Puzzle : MonoBehaviour
         }
         else
         {
-            DOVirtual.DelayedCall(0.1f, StopR);
+            DOVirtual.DelayedCall(0.1f, EndMove);
             return;
         }
     }
 
     Vector3 GetPointOnCircle(Vector2 origin, float radius, float angle)
     {
-        float handle = angle * Mathf.Deg2Rad;
-        float x = origin.x + radius * Mathf.Sin(handle);
-        float y = origin.y + radius * Mathf.Cos(handle);
+        float radians = angle * Mathf.Deg2Rad;
+        float x = origin.x + radius * Mathf.Sin(radians);
+        float y = origin.y + radius * Mathf.Cos(radians);
 
         return new Vector3(x, y, 0);
     }
